@@ -89,9 +89,9 @@ public partial class ReminderCard : UserControl
         // Re-reads the model rather than the button label, since state may have changed since the
         // last Refresh.
         if (model.IsResting(kind))
-            model.FinishRest(kind, head: false);
+            model.FinishRest(kind, completed: false);
         else
-            model.BeginRest(kind, popIn: true, causedByHuman: true);
+            model.BeginRest(kind, userInitiated: true);
     }
 
     private void OnReset(object sender, RoutedEventArgs e)

@@ -341,14 +341,13 @@ public partial class RemindersPage : UserControl
         => model?.SetEnabled(ReminderKind.Stand, StandEnabled.IsChecked == true);
 
     /// <summary>
-    /// A preview is a manual rest with fromQuiet false, started straight away whatever the timer
-    /// says.
+    /// A preview is a user-started rest, which begins straight away whatever the timer says.
     /// </summary>
     private void OnEyesPreview(object sender, System.Windows.RoutedEventArgs e)
-        => model?.BeginRest(ReminderKind.Eyes, manual: true, fromQuiet: false);
+        => model?.BeginRest(ReminderKind.Eyes, userInitiated: true);
 
     private void OnStandPreview(object sender, System.Windows.RoutedEventArgs e)
-        => model?.BeginRest(ReminderKind.Stand, manual: true, fromQuiet: false);
+        => model?.BeginRest(ReminderKind.Stand, userInitiated: true);
 
     private void OnPenalty(object sender, System.Windows.RoutedEventArgs e)
     {

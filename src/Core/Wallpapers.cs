@@ -52,7 +52,7 @@ public static class Wallpapers
             image.Freeze();
             return image;
         }
-        catch (Exception e) when (e is IOException or NotSupportedException or UnauthorizedAccessException or UriFormatException)
+        catch (Exception e) when (e is IOException or NotSupportedException or UnauthorizedAccessException or FormatException)
         {
             return null;
         }

@@ -58,7 +58,8 @@ public static class SnapshotStore
 
     public static void Save(Snapshot snapshot)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-        File.WriteAllText(FilePath, JsonSerializer.Serialize(snapshot));
+        var path = FilePath;
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, JsonSerializer.Serialize(snapshot));
     }
 }

@@ -673,13 +673,14 @@ public sealed class AppModel
 
     /// <summary>
     /// Clears the pause and thaws the frozen seconds from now; Refresh then fires anything already
-    /// due.
+    /// due, and the resumed state is saved.
     /// </summary>
     public void Resume()
     {
         pauseUntil = null;
         ApplyFrozen(DateTime.UtcNow);
         Refresh();
+        Persist();
         SyncPanel();
     }
 

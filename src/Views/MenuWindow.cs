@@ -71,8 +71,9 @@ public partial class MenuWindow : Window
         // The theme may have changed while the window was hidden, so it is applied again on every
         // open.
         Palette.Apply(this, model.Theme);
-        Refresh();
+        // Refresh skips a hidden, loaded window, so it runs once the window is shown.
         Show();
+        Refresh();
         UpdateLayout();    // measure before placing
         // With SizeToContent on the height, ActualWidth and ActualHeight are only right after that
         // layout pass.

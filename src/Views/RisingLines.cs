@@ -3,8 +3,8 @@
  * sentences are split out and wrapped at clause marks. The position is computed from the time
  * elapsed since started, not stored, and CompositionTarget.Rendering triggers a repaint each frame
  * while the control is loaded and visible. A press freezes the clock at pausedAt and adds vertical
- * pointer movement as drag. A release folds the result back into started, so scrolling resumes
- * where the user left it. Layout runs lazily in OnRender whenever the width changes.
+ * pointer movement as drag. A release, or a capture lost mid-drag, folds the result back into
+ * started, so scrolling resumes where the user left it. Layout runs lazily in OnRender whenever the width changes.
  */
 using System.Windows;
 using System.Windows.Input;
@@ -119,6 +119,14 @@ public sealed class RisingLines : FrameworkElement
     {
         if (!IsMouseCaptured) return;
         ReleaseMouseCapture();
+    }
+
+    /// <summary>
+    /// Ends the drag on release and also when another window takes the capture mid-drag, so the
+    /// text never stays frozen.
+    /// </summary>
+    protected override void OnLostMouseCapture(System.Windows.Input.MouseEventArgs e)
+    {
         var period = blockHeight + Spacing;
         if (period > 1)
         {

@@ -4,7 +4,8 @@
  * elapsed since started, not stored, and CompositionTarget.Rendering triggers a repaint each frame
  * while the control is loaded and visible. A press freezes the clock at pausedAt and adds vertical
  * pointer movement as drag. A release, or a capture lost mid-drag, folds the result back into
- * started, so scrolling resumes where the user left it. Layout runs lazily in OnRender whenever the width changes.
+ * started, so scrolling resumes where the user left it. Layout runs lazily in OnRender whenever
+ * the width changes.
  */
 using System.Windows;
 using System.Windows.Input;

@@ -6,12 +6,10 @@
  * receiver. App.xaml sets explicit shutdown, so closing windows never ends the process; only Quit
  * or a second instance calls Shutdown.
  */
-using System.CodeDom.Compiler;
 using System.Windows;
 using PingQi.Core;
 using PingQi.Platform;
 using PingQi.Views;
-using WindowsApplication = System.Windows.Application;
 
 namespace PingQi;
 

@@ -86,18 +86,17 @@ public partial class RestWindow : Window
             // is bound to Enter.
             SingleActions.Refresh(model, kind, true);
         }
-        // fraction holds the remaining amount, not a ratio. Dividing by duration gives the ring's
-        // share: 150 of 300 draws half a circle. A zero duration draws no arc and so avoids
-        // dividing by zero.
-        var fraction = model.RestRemaining(primary);
+        // Dividing the remaining seconds by the duration gives the ring's share: 150 of 300 draws
+        // half a circle. A zero duration draws no arc and so avoids dividing by zero.
+        var remaining = model.RestRemaining(primary);
         var duration = model.RestDuration(primary);
-        ClockText.Text = ClockFormat.Short(fraction);
-        Ring.Data = RingGeometry(duration > 0 ? Math.Clamp(fraction / duration, 0, 1) : 0);
+        ClockText.Text = ClockFormat.Short(remaining);
+        Ring.Data = RingGeometry(duration > 0 ? Math.Clamp(remaining / duration, 0, 1) : 0);
         var names = string.Join(Lang.Chinese ? "、" : ", ", kinds.Select(Kinds.Title));
-        // The cast truncates the remaining value before it becomes words in the screen-reader
+        // The cast truncates the remaining seconds before they become words in the screen-reader
         // name.
-        var minutes = ClockFormat.Words((int)fraction);
-        System.Windows.Automation.AutomationProperties.SetName(ClockText, Lang.Chinese ? $"{names}还剩 {minutes}" : $"{minutes} left for {names}");
+        var timeLeft = ClockFormat.Words((int)remaining);
+        System.Windows.Automation.AutomationProperties.SetName(ClockText, Lang.Chinese ? $"{names}还剩 {timeLeft}" : $"{timeLeft} left for {names}");
     }
 
     public void Present()

@@ -88,7 +88,7 @@ public sealed class RisingLines : FrameworkElement
         {
             // The second copy starts one period lower and fills the space the first copy has
             // scrolled out of.
-            var y = offset + pass * period + Math.Max(0, StartOffset);
+            var y = offset + pass * period + StartOffset;
             foreach (var row in rows)
             {
                 y += Spacing;
@@ -172,7 +172,7 @@ public sealed class RisingLines : FrameworkElement
             .Select(line => Text(line, dpi, width))
             .ToList();
         // Each row adds its height plus the Spacing drawn above it.
-        blockHeight = Math.Max(0, StartOffset) + rows.Sum(row => row.Height + Spacing);
+        blockHeight = StartOffset + rows.Sum(row => row.Height + Spacing);
     }
 
     /// <summary>
